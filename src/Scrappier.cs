@@ -32,10 +32,10 @@ namespace scrappier
                 clearPid(currentDirectory);
                 if (args.Length > 1)
                 {
-                    // Arguments are rejoined with single spaces, so an argument that contained
-                    // spaces reaches the program as several.
+                    // Arguments are rejoined with single spaces; one that contains a space is
+                    // put in double quotes, so it reaches the program whole.
                     for (int index = 1; index < args.Length; ++index)
-                        process.StartInfo.Arguments += args[index] + " ";
+                        process.StartInfo.Arguments += (args[index].Contains(" ") ? "\"" + args[index] + "\"" : args[index]) + " ";
                 }
                 process.StartInfo.Arguments = process.StartInfo.Arguments.Trim();
                 if (process.StartInfo.Arguments.Length > 0)
@@ -70,6 +70,7 @@ namespace scrappier
                     }
                 }
                 // Output that arrived during the last interval is written after the process exits.
+                process.WaitForExit();
                 if (!(_output != ""))
                     return;
                 consoleLog(currentDirectory, _output);
