@@ -30,16 +30,21 @@ namespace scrappier
             else
             {
                 clearPid(currentDirectory);
+                string arguments = "";
                 if (args.Length > 1)
                 {
-                    // Arguments are rejoined with single spaces; one that contains a space is
-                    // put in double quotes, so it reaches the program whole.
+                    // Each argument is handed on as it is, so it reaches the program whole; the
+                    // log shows them rejoined with single spaces, one that contains a space in
+                    // double quotes.
                     for (int index = 1; index < args.Length; ++index)
-                        process.StartInfo.Arguments += (args[index].Contains(" ") ? "\"" + args[index] + "\"" : args[index]) + " ";
+                    {
+                        process.StartInfo.ArgumentList.Add(args[index]);
+                        arguments += (args[index].Contains(" ") ? "\"" + args[index] + "\"" : args[index]) + " ";
+                    }
                 }
-                process.StartInfo.Arguments = process.StartInfo.Arguments.Trim();
-                if (process.StartInfo.Arguments.Length > 0)
-                    log(str, "Executable arguments:  " + process.StartInfo.Arguments);
+                arguments = arguments.Trim();
+                if (arguments.Length > 0)
+                    log(str, "Executable arguments:  " + arguments);
                 // Redirecting output and errors requires the shell not to be used.
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardError = true;

@@ -46,15 +46,15 @@ namespace scrappier.Tests
             string folder = NewFolder();
             File.WriteAllText(Path.Combine(folder, "console.log"), "earlier run\r\n");
             string script = Path.Combine(folder, "child.sh");
-            File.WriteAllText(script, "#!/bin/sh\necho out line\necho err line >&2\necho \"1=$1 2=$2\"\n");
+            File.WriteAllText(script, "#!/bin/sh\necho out line\necho err line >&2\necho \"1=$1 2=$2 3=$3\"\n");
             File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
-            Assert.Equal(0, RunScrappier(folder, "./child.sh", "a", "b c").code);
+            Assert.Equal(0, RunScrappier(folder, "./child.sh", "a", "b c", "say \"hi\"").code);
 
             string console = File.ReadAllText(Path.Combine(folder, "console.log"));
             Assert.Contains("out line\r\n", console);
             Assert.Contains("Error:  err line\r\n", console);
-            Assert.Contains("1=a 2=b c\r\n", console);
+            Assert.Contains("1=a 2=b c 3=say \"hi\"\r\n", console);
             string renamed = Assert.Single(Directory.GetFiles(folder, "console-*.log"));
             Assert.Equal("earlier run\r\n", File.ReadAllText(renamed));
             Assert.True(int.TryParse(File.ReadAllText(Path.Combine(folder, "scrappier.pid")), out _));
