@@ -10,10 +10,10 @@ namespace scrappier
         private readonly object _outputLock = new object();
         public void startScrappier(ref string[] args)
         {
-            string str = AppDomain.CurrentDomain.BaseDirectory;
+            string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
             string currentDirectory = Environment.CurrentDirectory;
-            log(str, "CWD:  " + currentDirectory + " | Base dir:  " + str);
-            log(str, "Executable to launch:  " + args[0]);
+            log(baseDirectory, "CWD:  " + currentDirectory + " | Base dir:  " + baseDirectory);
+            log(baseDirectory, "Executable to launch:  " + args[0]);
             Process process = new Process();
             process.StartInfo.WorkingDirectory = currentDirectory;
             process.StartInfo.FileName = args[0];
@@ -21,7 +21,7 @@ namespace scrappier
             // resolves only through the search path is rejected here.
             if (!File.Exists(Path.Combine(process.StartInfo.WorkingDirectory, process.StartInfo.FileName)))
             {
-                log(str, "Executable not found, exiting!");
+                log(baseDirectory, "Executable not found, exiting!");
                 // The pid file is cleared on both paths, so a stale id from an earlier run never
                 // remains.
                 clearPid(currentDirectory);
@@ -44,7 +44,7 @@ namespace scrappier
                 }
                 arguments = arguments.Trim();
                 if (arguments.Length > 0)
-                    log(str, "Executable arguments:  " + arguments);
+                    log(baseDirectory, "Executable arguments:  " + arguments);
                 // Redirecting output and errors requires the shell not to be used.
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardError = true;
@@ -116,20 +116,20 @@ namespace scrappier
 
         private void moveLog(string path)
         {
-            string path1 = Path.Combine(path, "console.log");
+            string consoleLogPath = Path.Combine(path, "console.log");
             // A random name keeps each renamed log from replacing an earlier one.
-            string path2 = Path.Combine(path, "console-" + Path.GetRandomFileName() + ".log");
-            if (!File.Exists(path1))
+            string renamedLogPath = Path.Combine(path, "console-" + Path.GetRandomFileName() + ".log");
+            if (!File.Exists(consoleLogPath))
                 return;
-            File.Move(path1, path2);
+            File.Move(consoleLogPath, renamedLogPath);
         }
 
         private void clearPid(string path)
         {
-            string path1 = Path.Combine(path, "scrappier.pid");
-            if (!File.Exists(path1))
+            string pidPath = Path.Combine(path, "scrappier.pid");
+            if (!File.Exists(pidPath))
                 return;
-            File.Delete(path1);
+            File.Delete(pidPath);
         }
 
         private void writePid(string path, int pid)
