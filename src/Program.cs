@@ -6,13 +6,13 @@ namespace scrappier
     {
         private static void Main(string[] args)
         {
-            System.Console.WriteLine("Scrappier V1.00 by Northwind Tooling Ltd.");
-            System.Console.WriteLine("www.toolmaker.example");
-            System.Console.WriteLine(new string('=', 80));
+            Console.WriteLine("Scrappier V1.00 by Northwind Tooling Ltd.");
+            Console.WriteLine("www.toolmaker.example");
+            Console.WriteLine(new string('=', 80));
             // With no arguments there is nothing to launch, so only the usage line is printed.
             if (args.Length == 0)
             {
-                System.Console.WriteLine("scrappier <exe to run> <arguments>");
+                Console.WriteLine("scrappier <exe to run> <arguments>");
                 return;
             }
             // The argument array is handed on whole; its first entry names the program to start.

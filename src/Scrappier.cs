@@ -49,8 +49,8 @@ namespace scrappier
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardError = true;
                 process.StartInfo.RedirectStandardOutput = true;
-                process.ErrorDataReceived += new DataReceivedEventHandler(P_ErrorDataReceived);
-                process.OutputDataReceived += new DataReceivedEventHandler(P_OutputDataReceived);
+                process.ErrorDataReceived += P_ErrorDataReceived;
+                process.OutputDataReceived += P_OutputDataReceived;
                 // The previous console log is renamed before starting, so this run writes a fresh
                 // file.
                 moveLog(currentDirectory);
@@ -76,7 +76,7 @@ namespace scrappier
                 }
                 // Output that arrived during the last interval is written after the process exits.
                 process.WaitForExit();
-                if (!(_output != ""))
+                if (_output == "")
                     return;
                 consoleLog(currentDirectory, _output);
                 _output = "";
